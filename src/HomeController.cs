@@ -1,0 +1,381 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Mail;
+using System.Web;
+using System.Web.Mvc;
+using WebApplication3.Models;
+
+namespace WebApplication3.Controllers
+{
+    public class HomeController : Controller
+    {
+        Database1Entities1 db = new Database1Entities1();
+        public ActionResult About()
+        {
+            ViewBag.Message = "Your application description page.";
+
+            return View();
+        }
+
+        public ActionResult Login()
+        {
+            return View();
+        }
+
+
+        [HttpPost]
+        public ActionResult Login1()
+        {
+            string name = Request["name"];
+            string pass = Request["pass"];
+
+            Admin admin = db.Admins.FirstOrDefault(i => i.Name == name && i.Pass == pass);
+            if (admin != null)
+            {
+                Session["aid"] = admin.Name;
+                return RedirectToAction("Index", "Admin");
+            }
+
+            User user = db.Users.FirstOrDefault(i => i.Name == name && i.Pass == pass);
+            if (user != null)
+            {
+                Session["uid"] = user.Id;
+                Session["uname"] = user.Name;
+                Session["search"] = null;
+                return RedirectToAction("Index", "Home", db.Games.ToList());
+            }
+
+            return RedirectToAction("Login", "Home");
+        }
+
+        public ActionResult Index()
+        {
+            return View(db.Games.ToList());
+        }
+
+        public ActionResult ForgetPass()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult ForgetPass1()
+        {
+            string name = Request["name"];
+
+            User user = db.Users.FirstOrDefault(i => i.Name.Equals(name));
+            try
+            {
+                MailAddress ToEmail = new MailAddress(user.Addr, user.Name);
+                MailAddress FromEmail = new MailAddress("portal@mail.example", "Game Portal");
+                string body = "Your Password: \n" + user.Pass;
+                SmtpClient client = new SmtpClient
+                {
+                    Host = "smtp.gmail.com",
+                    Port = 587,
+                    EnableSsl = true,
+                    DeliveryMethod = SmtpDeliveryMethod.Network,
+                    UseDefaultCredentials = false,
+                    Credentials = new System.Net.NetworkCredential(FromEmail.Address, "<SMTP_PASSWORD>")
+                };
+
+                using (var message = new MailMessage(FromEmail, ToEmail)
+                {
+                    Subject = "Forgot Password",
+                    Body = body
+                })
+                {
+                    client.Send(message);
+                }
+                ViewBag.status = "Email sent";
+                return View("ForgetPass");
+            }
+            catch (Exception)
+            {
+                ViewBag.status = "Email not sent";
+                return View("ForgetPass");
+            }
+        }
+
+        public ActionResult SignUp()
+        {
+            return View();
+        }
+
+        [HttpPost]
+        public ActionResult SignUp1()
+        {
+            User u = new User();
+            u.Name = Request["name"];
+            u.Pass = Request["pass"];
+            u.Addr = Request["addr"];
+            u.CPU = int.Parse(Request["cpu"]);
+            u.Ram = int.Parse(Request["ram"]);
+            u.GPU = int.Parse(Request["gpu"]);
+
+            db.Users.Add(u);
+            db.SaveChanges();
+
+            return RedirectToAction("Login", "Home");
+        }
+
+        [HttpPost]
+        public ActionResult Search()
+        {
+            if (Session["uid"] == null)
+            {
+                string search = Request["Search"];
+                var games = db.Games.Where(i => i.Name.Contains(search));
+                Session["search"] = "1";
+                return View("Index", games.ToList());
+            }
+            else
+            {
+                string search = Request["Search"];
+                string UID = Session["uid"].ToString();
+                int uid = int.Parse(UID);
+                User user = db.Users.FirstOrDefault(i => i.Id == uid);
+                var games = db.Games.Where(i => i.Name.Contains(search) && i.CPU <= user.CPU && i.GPU <= user.GPU && i.RAM <= user.Ram);
+                Session["search"] = "1";
+                return View("Index", games.ToList());
+            }
+        }
+
+
+        public ActionResult AddToFavs()
+        {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
+            string UID = Session["uid"].ToString();
+            int uid = int.Parse(UID);
+            int gid = int.Parse(Request["Gid"]);
+
+            if (db.Favs.FirstOrDefault(i => i.Uid == uid && i.Gid == gid) != null)
+            {
+                ViewBag.Added = "1";
+            }
+
+            Game g = new Game();
+            g = db.Games.FirstOrDefault(i => i.Id == gid);
+
+            return View(g);
+        }
+
+        [HttpPost]
+        public ActionResult AddToFavs1()
+        {
+            string g = Request["Gid"];
+            string u = Session["uid"].ToString();
+
+            Fav f = new Fav();
+
+            f.Uid = int.Parse(u);
+            f.Gid = int.Parse(g);
+
+            db.Favs.Add(f);
+            db.SaveChanges();
+
+            Game z = new Game();
+            z = db.Games.FirstOrDefault(i => i.Id == f.Gid);
+            ViewBag.Added = "1";
+            return View("AddToFavs", z);
+        }
+
+        [HttpPost]
+        public ActionResult RemoveFav()
+        {
+            string u = Session["uid"].ToString();
+
+            string g = Request["Gid2"];
+
+            int uid = int.Parse(u);
+            int gid = int.Parse(g);
+            Fav f = db.Favs.FirstOrDefault(i => i.Uid == uid && i.Gid == gid);
+
+            if (f != null)
+            {
+                db.Favs.Remove(f);
+                db.SaveChanges();
+            }
+
+            Game z = new Game();
+            z = db.Games.FirstOrDefault(i => i.Id == gid);
+
+            ViewBag.Added = null;
+            return View("AddToFavs", z);
+        }
+
+        public ActionResult RemoveFav1()
+        {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
+
+            string u = Session["uid"].ToString();
+
+            string g = Request["Gid2"];
+
+            int uid = int.Parse(u);
+            int gid = int.Parse(g);
+            Fav f = db.Favs.FirstOrDefault(i => i.Uid == uid && i.Gid == gid);
+
+            if (f != null)
+            {
+                db.Favs.Remove(f);
+                db.SaveChanges();
+            }
+
+            Game z = new Game();
+            z = db.Games.FirstOrDefault(i => i.Id == gid);
+
+            ViewBag.Added = null;
+            return RedirectToAction("Favs", "Home");
+        }
+
+        public ActionResult Requesting()
+        {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
+            return View();
+        }
+
+        [HttpPost]
+        public ActionResult Requesting1(Request r)
+        {
+            string uid = Session["uid"].ToString();
+            r.Uid = int.Parse(uid);
+            db.Requests.Add(r);
+            db.SaveChanges();
+
+            return View("Requesting");
+        }
+
+        public ActionResult EditUser()
+        {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
+            else
+            {
+                string uid = Session["uid"].ToString();
+                int UID = int.Parse(uid);
+                User user = db.Users.FirstOrDefault(i => i.Id == UID);
+                if (user == null)
+                {
+                    Session["error"] = "set";
+                    return View("Index", db.Games.ToList());
+                }
+
+                return View(user);
+            }
+
+        }
+
+        [HttpPost]
+        public ActionResult EditUser1(User u2)
+        {
+            string uid = Session["uid"].ToString();
+            u2.Id = int.Parse(uid);
+
+            User u = db.Users.FirstOrDefault(i => i.Id == u2.Id);
+            u.Name = u2.Name;
+            u.Pass = u2.Pass;
+            u.Addr = u2.Addr;
+            u.CPU = u2.CPU;
+            u.Ram = u2.Ram;
+            u.GPU = u2.GPU;
+            db.Entry(u).State = System.Data.Entity.EntityState.Modified;
+            db.SaveChanges();
+
+            return View("EditUser");
+        }
+
+        public JsonResult CheckAvailability()
+        {
+            string name = Request["uname"];
+            if (db.Users.FirstOrDefault(i => i.Name.Equals(name)) == null)
+            {
+                return Json(true, JsonRequestBehavior.AllowGet);
+            }
+            return Json(false, JsonRequestBehavior.AllowGet);
+        }
+
+        public ActionResult Contacts()
+        {
+            return View();
+        }
+        [HttpPost]
+        public ActionResult Contacts1()
+        {
+            string ToEmail = Request["email"];
+            string n = Request["name"];
+            string m = Request["message"];
+
+            try
+            {
+                MailAddress to = new MailAddress("portal@mail.example", "Game Portal");
+                MailAddress from = new MailAddress("portal@mail.example", "Game Portal");
+
+                String body = "Name : " + n + "\n\n" + "Email : " + ToEmail + "\n\n" + "Message :\n" + m;
+
+                SmtpClient client = new SmtpClient
+                {
+                    Host = "smtp.gmail.com",
+                    Port = 587,
+                    EnableSsl = true,
+                    DeliveryMethod = SmtpDeliveryMethod.Network,
+                    UseDefaultCredentials = false,
+                    Credentials = new System.Net.NetworkCredential(from.Address, "<SMTP_PASSWORD>")
+                };
+
+                using (var message = new MailMessage(from, to)
+                {
+                    Subject = "Feedback",
+                    Body = body
+                })
+                {
+                    client.Send(message);
+                }
+                ViewBag.status = "Feedback sent";
+                return View("Contacts");
+            }
+            catch (Exception)
+            {
+                ViewBag.status = "Error : Mail not sent";
+                return View("Contacts");
+            }
+        }
+
+        public ActionResult Favs()
+        {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
+
+            string uid = Session["uid"].ToString();
+
+            int UID = int.Parse(uid);
+
+            var recs = from f in db.Favs join g in db.Games on f.Gid equals g.Id
+                       where f.Uid == UID
+                       select g;
+
+            return View(recs.ToList());
+        }
+
+        public ActionResult LogOut()
+        {
+            Session["uid"] = null;
+            Session["uname"] = null;
+            Session["search"] = null;
+            return RedirectToAction("Index", "Home", db.Games.ToList());
+        }
+    }
+}
