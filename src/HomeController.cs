@@ -71,7 +71,7 @@ namespace WebApplication3.Controllers
                 string body = "Your Password: \n" + user.Pass;
                 SmtpClient client = new SmtpClient
                 {
-                    Host = "smtp.gmail.com",
+                    Host = System.Web.Configuration.WebConfigurationManager.AppSettings["SmtpHost"],
                     Port = 587,
                     EnableSsl = true,
                     DeliveryMethod = SmtpDeliveryMethod.Network,
@@ -326,7 +326,7 @@ namespace WebApplication3.Controllers
 
                 SmtpClient client = new SmtpClient
                 {
-                    Host = "smtp.gmail.com",
+                    Host = System.Web.Configuration.WebConfigurationManager.AppSettings["SmtpHost"],
                     Port = 587,
                     EnableSsl = true,
                     DeliveryMethod = SmtpDeliveryMethod.Network,

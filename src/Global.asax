@@ -1,0 +1,1 @@
+<%@ Application Inherits="WebApplication3.MvcApplication" Language="C#" %>
