@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Mail;
+using System.Security.Cryptography;
 using System.Web;
 using System.Web.Mvc;
 using WebApplication3.Models;
@@ -11,6 +12,26 @@ namespace WebApplication3.Controllers
     public class HomeController : Controller
     {
         Database1Entities1 db = new Database1Entities1();
+
+        // Salted PBKDF2 hash of a password, kept as base64 of the salt and the hash; with a stored one, its salt is used.
+        static string HashPass(string pass, string stored = null)
+        {
+            using (var kdf = stored == null ? new Rfc2898DeriveBytes(pass, 16, 10000, HashAlgorithmName.SHA256)
+                : new Rfc2898DeriveBytes(pass, Convert.FromBase64String(stored).Take(16).ToArray(), 10000, HashAlgorithmName.SHA256))
+            {
+                return Convert.ToBase64String(kdf.Salt.Concat(kdf.GetBytes(32)).ToArray());
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                db.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         public ActionResult About()
         {
             ViewBag.Message = "Your application description page.";
@@ -37,7 +58,7 @@ namespace WebApplication3.Controllers
                 return RedirectToAction("Index", "Admin");
             }
 
-            User user = db.Users.FirstOrDefault(i => i.Name == name && i.Pass == pass);
+            User user = db.Users.Where(i => i.Name == name).AsEnumerable().FirstOrDefault(i => HashPass(pass, i.Pass) == i.Pass);
             if (user != null)
             {
                 Session["uid"] = user.Id;
@@ -68,7 +89,13 @@ namespace WebApplication3.Controllers
             {
                 MailAddress ToEmail = new MailAddress(user.Addr, user.Name);
                 MailAddress FromEmail = new MailAddress("portal@mail.example", "Game Portal");
-                string body = "Your Password: \n" + user.Pass;
+                byte[] fresh = new byte[9];
+                using (var random = RandomNumberGenerator.Create())
+                {
+                    random.GetBytes(fresh);
+                }
+                string pass = Convert.ToBase64String(fresh);
+                string body = "Your new password: \n" + pass;
                 SmtpClient client = new SmtpClient
                 {
                     Host = System.Web.Configuration.WebConfigurationManager.AppSettings["SmtpHost"],
@@ -79,6 +106,7 @@ namespace WebApplication3.Controllers
                     Credentials = new System.Net.NetworkCredential(FromEmail.Address, "<SMTP_PASSWORD>")
                 };
 
+                using (client)
                 using (var message = new MailMessage(FromEmail, ToEmail)
                 {
                     Subject = "Forgot Password",
@@ -87,6 +115,8 @@ namespace WebApplication3.Controllers
                 {
                     client.Send(message);
                 }
+                user.Pass = HashPass(pass);
+                db.SaveChanges();
                 ViewBag.status = "Email sent";
                 return View("ForgetPass");
             }
@@ -105,9 +135,13 @@ namespace WebApplication3.Controllers
         [HttpPost]
         public ActionResult SignUp1()
         {
+            if (!new[] { "cpu", "ram", "gpu" }.All(i => int.TryParse(Request[i], out _)))
+            {
+                return RedirectToAction("SignUp", "Home");
+            }
             User u = new User();
             u.Name = Request["name"];
-            u.Pass = Request["pass"];
+            u.Pass = HashPass(Request["pass"]);
             u.Addr = Request["addr"];
             u.CPU = int.Parse(Request["cpu"]);
             u.Ram = int.Parse(Request["ram"]);
@@ -166,6 +200,10 @@ namespace WebApplication3.Controllers
         [HttpPost]
         public ActionResult AddToFavs1()
         {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
             string g = Request["Gid"];
             string u = Session["uid"].ToString();
 
@@ -186,6 +224,10 @@ namespace WebApplication3.Controllers
         [HttpPost]
         public ActionResult RemoveFav()
         {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
             string u = Session["uid"].ToString();
 
             string g = Request["Gid2"];
@@ -247,6 +289,10 @@ namespace WebApplication3.Controllers
         [HttpPost]
         public ActionResult Requesting1(Request r)
         {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
             string uid = Session["uid"].ToString();
             r.Uid = int.Parse(uid);
             db.Requests.Add(r);
@@ -280,12 +326,21 @@ namespace WebApplication3.Controllers
         [HttpPost]
         public ActionResult EditUser1(User u2)
         {
+            if (Session["uid"] == null)
+            {
+                return RedirectToAction("Login", "Home");
+            }
             string uid = Session["uid"].ToString();
             u2.Id = int.Parse(uid);
 
             User u = db.Users.FirstOrDefault(i => i.Id == u2.Id);
+            if (u == null)
+            {
+                Session["error"] = "set";
+                return View("Index", db.Games.ToList());
+            }
             u.Name = u2.Name;
-            u.Pass = u2.Pass;
+            u.Pass = u2.Pass == null ? u.Pass : HashPass(u2.Pass);
             u.Addr = u2.Addr;
             u.CPU = u2.CPU;
             u.Ram = u2.Ram;
@@ -334,6 +389,7 @@ namespace WebApplication3.Controllers
                     Credentials = new System.Net.NetworkCredential(from.Address, "<SMTP_PASSWORD>")
                 };
 
+                using (client)
                 using (var message = new MailMessage(from, to)
                 {
                     Subject = "Feedback",

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace System.Data.Entity
 {
-    public class DbContext
+    public class DbContext : IDisposable
     {
         static readonly object Lock = new object();
         readonly string path;
@@ -20,6 +20,11 @@ namespace System.Data.Entity
             {
                 JsonConvert.PopulateObject(File.ReadAllText(path), this);
             }
+        }
+
+        // The rows are read at construction and written at SaveChanges: nothing stays open.
+        public void Dispose()
+        {
         }
 
         public DbEntityEntry Entry(object entity)

@@ -39,8 +39,9 @@ uid = [u['Id'] for u in data['Users'] if u['Name'] == '$name'][0]
 sys.exit(not any(r == {'Id': r['Id'], 'Uid': uid, 'Name': 'Moon Racer $$'} for r in data['Requests']))"; check "a request is stored with the user's Id"
 get /Home/LogOut > /dev/null; [ "$(moved /Home/Favs)" = $site/Home/Login ]; check "LogOut ends the session"
 
-get /Home/ForgetPass1 -d "name=$name" | grep -q "Email sent" &&
-  grep -rl "^To: .*<$addr>" mail/new | xargs -r grep -q "^$pass"; check "ForgetPass1 mails the user's password"
+get /Home/ForgetPass1 -d "name=$name" | grep -q "Email sent" && pass=$(grep -rl "^To: .*<$addr>" mail/new | xargs -r tail -qn1) &&
+  ! grep -qF "\"$pass\"" src/App_Data/Database1Entities1.json &&
+  get /Home/Login1 --data-urlencode "name=$name" --data-urlencode "pass=$pass" -L | grep -q "Log out</a> $name"; check "ForgetPass1 mails a new password and stores only its hash"
 get /Home/ForgetPass1 -d "name=x$name" | grep -q "Email not sent"; check "ForgetPass1 for an unknown name sends nothing"
 get /Home/Contacts1 -d "name=Ann $$&email=ann$$@mail.example&message=Hello $$" | grep -q "Feedback sent" &&
   grep -rl "^Message :" mail/new | xargs -r grep -l "^Hello $$" | xargs -r grep -l "^To: .*portal@mail.example" |
