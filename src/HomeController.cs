@@ -191,8 +191,7 @@ namespace WebApplication3.Controllers
                 ViewBag.Added = "1";
             }
 
-            Game g = new Game();
-            g = db.Games.FirstOrDefault(i => i.Id == gid);
+            Game g = db.Games.FirstOrDefault(i => i.Id == gid);
 
             return View(g);
         }
@@ -215,8 +214,7 @@ namespace WebApplication3.Controllers
             db.Favs.Add(f);
             db.SaveChanges();
 
-            Game z = new Game();
-            z = db.Games.FirstOrDefault(i => i.Id == f.Gid);
+            Game z = db.Games.FirstOrDefault(i => i.Id == f.Gid);
             ViewBag.Added = "1";
             return View("AddToFavs", z);
         }
@@ -242,8 +240,7 @@ namespace WebApplication3.Controllers
                 db.SaveChanges();
             }
 
-            Game z = new Game();
-            z = db.Games.FirstOrDefault(i => i.Id == gid);
+            Game z = db.Games.FirstOrDefault(i => i.Id == gid);
 
             ViewBag.Added = null;
             return View("AddToFavs", z);
@@ -269,9 +266,6 @@ namespace WebApplication3.Controllers
                 db.Favs.Remove(f);
                 db.SaveChanges();
             }
-
-            Game z = new Game();
-            z = db.Games.FirstOrDefault(i => i.Id == gid);
 
             ViewBag.Added = null;
             return RedirectToAction("Favs", "Home");
