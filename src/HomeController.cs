@@ -214,9 +214,9 @@ namespace WebApplication3.Controllers
             db.Favs.Add(f);
             db.SaveChanges();
 
-            Game z = db.Games.FirstOrDefault(i => i.Id == f.Gid);
+            Game game = db.Games.FirstOrDefault(i => i.Id == f.Gid);
             ViewBag.Added = "1";
-            return View("AddToFavs", z);
+            return View("AddToFavs", game);
         }
 
         [HttpPost]
@@ -240,10 +240,10 @@ namespace WebApplication3.Controllers
                 db.SaveChanges();
             }
 
-            Game z = db.Games.FirstOrDefault(i => i.Id == gid);
+            Game game = db.Games.FirstOrDefault(i => i.Id == gid);
 
             ViewBag.Added = null;
-            return View("AddToFavs", z);
+            return View("AddToFavs", game);
         }
 
         public ActionResult RemoveFav1()
@@ -362,7 +362,7 @@ namespace WebApplication3.Controllers
         [HttpPost]
         public ActionResult Contacts1()
         {
-            string ToEmail = Request["email"];
+            string email = Request["email"];
             string n = Request["name"];
             string m = Request["message"];
 
@@ -371,7 +371,7 @@ namespace WebApplication3.Controllers
                 MailAddress to = new MailAddress("portal@mail.example", "Game Portal");
                 MailAddress from = new MailAddress("portal@mail.example", "Game Portal");
 
-                String body = "Name : " + n + "\n\n" + "Email : " + ToEmail + "\n\n" + "Message :\n" + m;
+                String body = "Name : " + n + "\n\n" + "Email : " + email + "\n\n" + "Message :\n" + m;
 
                 SmtpClient client = new SmtpClient
                 {
